@@ -1,0 +1,35 @@
+using System.Reflection;
+using Xamarin.Forms;
+
+namespace AlreTra
+{
+  public class MyAbsoluteLayout : AbsoluteLayout
+  {
+    private readonly MethodInfo _computeLayout;
+
+    public MyAbsoluteLayout()
+    {
+      // Reflection on a non-public AbsoluteLayout helper; the call below expects a static method
+      // taking a child and a region size.
+      _computeLayout = typeof(AbsoluteLayout).GetTypeInfo().GetDeclaredMethod("ComputeLayoutForRegion");
+    }
+
+    protected override void LayoutChildren(double x, double y, double width, double height)
+    {
+      foreach (var child in Children)
+      {
+        Size s = new Size(width, height);
+        Rectangle r = (Rectangle)_computeLayout.Invoke(null, new object[] { child, s });
+
+        r.X += x;
+        // Each child is placed one unit lower than the base layout computes.
+        r.Y += y + 1;
+
+
+        var rect = r;
+
+        child.Layout(rect);
+      }
+    }
+  }
+}

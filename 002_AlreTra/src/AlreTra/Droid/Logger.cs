@@ -1,0 +1,27 @@
+using System;
+using Firebase.Crashlytics;
+
+namespace AlreTra.Droid
+{
+    public class Logger : ILogger
+    {
+        public void Log(string message)
+        {
+            FirebaseCrashlytics.Instance.Log(message);
+        }
+
+        public void Log(string message, Exception exception)
+        {
+            this.Log(message);
+            this.RecordException(exception);
+        }
+        public void RecordException(Exception exception)
+        {
+            FirebaseCrashlytics.Instance.RecordException(new Java.Lang.Throwable(exception.Message));
+        }
+        public void SetUserId(string identifier)
+        {
+            FirebaseCrashlytics.Instance.SetUserId(identifier);
+        }
+    }
+}

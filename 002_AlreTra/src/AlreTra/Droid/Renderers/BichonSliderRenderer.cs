@@ -1,0 +1,67 @@
+using Android.Content;
+using Android.Graphics;
+using Android.Graphics.Drawables;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Slider = Xamarin.Forms.Slider;
+
+namespace AlreTra.Droid.Renderers
+{
+    public class BichonSliderRenderer : SliderRenderer
+    {
+        Xamarin.Forms.Slider view;
+        public BichonSliderRenderer(Context context) : base(context)
+        { }
+
+        /// <summary>
+        /// Colours are read once per element change, so later changes to the slider's colour
+        /// properties are not reapplied here.
+        /// </summary>
+        protected override void OnElementChanged(ElementChangedEventArgs<Slider> e)
+        {
+            base.OnElementChanged(e);
+
+            if (e.NewElement == null)
+            {
+                return;
+            }
+
+            var maximumTrackColor = e.NewElement.MaximumTrackColor;
+            var minimumTrackColor = e.NewElement.MinimumTrackColor;
+
+            // MaximumTrackColor is read but never applied; the Dst modes below keep the background
+            // and secondary tracks at their own drawable colours.
+            Control.ProgressDrawable.SetColorFilter(minimumTrackColor.ToAndroid(), PorterDuff.Mode.DstOut);
+            Control.ProgressBackgroundTintMode = PorterDuff.Mode.Dst;
+            Control.SecondaryProgressTintMode = PorterDuff.Mode.Dst;
+
+            // SrcIn keeps the thumb's shape and replaces its colour with ThumbColor.
+            Control.Thumb.SetColorFilter(e.NewElement.ThumbColor.ToAndroid(), PorterDuff.Mode.SrcIn);
+        }
+
+        /// <summary>
+        /// The thumb is centred after the base layout so its vertical bounds are not overwritten.
+        /// </summary>
+        protected override void OnLayout(bool changed, int l, int t, int r, int b)
+        {
+            base.OnLayout(changed, l, t, r, b);
+
+            if ((int)Android.OS.Build.VERSION.SdkInt >= 16)
+            {
+                if (Control == null)
+                {
+                    return;
+                }
+
+                var seekBar = Control;
+                Drawable thumb = seekBar.Thumb;
+
+                //You may want to tweak these coordinates
+                var top = (seekBar.Height / 2) - (thumb.IntrinsicHeight / 2);
+                thumb.SetBounds(thumb.Bounds.Left, top,
+                                thumb.Bounds.Left + thumb.IntrinsicWidth,
+                                top + thumb.IntrinsicHeight);
+            }
+        }
+    }
+}

@@ -20,6 +20,14 @@ namespace AlreTra
         public static string FCMTemplateBodyNotification { get; set; } = "{\"notification\":{\"body\":\"$(NewMadame)\"," +
                                                            "\"title\":\"$(NewMadameTitle)\",\"click_action\":\"OPEN_ACTIVITY_FROM_NOTIFICATION\"},\"data\":" +
                                                            "{\"purpose\":\"OneDayOneMadame\",\"UTCReception\":\"$(UTCReception)\"}, \"priority\":\"high\"}";
+        /// <summary>
+        /// Where the app reads its days, spare pictures, new packages and day pages; the start
+        /// and the tests point them at this machine.
+        /// </summary>
+        public static string StorageConnectionString { get; set; } = "UseDevelopmentStorage=true";
+        public static string PictureStoreAddress { get; set; } = "https://picturestore.example/pictures/";
+        public static string ReleasesAddress { get; set; } = "https://releases.storage.example/apps/";
+        public static string SiteAddress { get; set; } = "http://www.bonjourmadame.fr/";
         public static string APNTemplateBody { get; set; } = "{\"aps\":{\"alert\":\"$(messageParam)\"}}";
     }
 }

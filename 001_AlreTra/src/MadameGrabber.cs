@@ -104,13 +104,13 @@ namespace AlreTra
     {
       // Month and day are not zero-padded, e.g. 2021/3/7/.
       var madamePageUrl = $"{dateTime.Year}/{dateTime.Month}/{dateTime.Day}/";
-      return MadameGrabber.GetMadameImage("http://www.bonjourmadame.fr/" + madamePageUrl, null);
+      return MadameGrabber.GetMadameImage(Constants.SiteAddress + madamePageUrl, null);
     }
 
     /// <summary>
     /// Download failures are swallowed: the stream comes back null and the content type empty.
     /// </summary>
-    static (MemoryStream, string) GetMetadataFromUrl(string url)
+    protected static (MemoryStream, string) GetMetadataFromUrl(string url)
     {
       byte[] bImageFromUrl = null;
       MemoryStream ms = null;

@@ -124,7 +124,7 @@ namespace AlreTra
                 // Without a key from a successful GrabMadame, Url stays unchanged.
                 if (!string.IsNullOrEmpty(MadameKey))
                 {
-                    Url = $"https://picturestore.example/pictures/{MadameKey}";
+                    Url = Constants.PictureStoreAddress + MadameKey;
                     ServicesContainer.Instance.EventTracker.SendEvent("SwitchToBlobMode", "URL", MadameKey);
                 }
             }

@@ -1,6 +1,3 @@
-using AlreTra.Customs;
-using AlreTra.Models;
-using AlreTra.ViewModels;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -140,12 +140,12 @@ namespace AlreTra
             OnPropertyChanged("DownloadApkProgress");
 
             Progress.FadeTo(1, 250);
-            var url = @"https://releases.storage.example/apps/app.apk";
+            var url = Constants.ReleasesAddress + "app.apk";
 
             // Alpha program members get the alpha package.
             if(ServicesContainer.Instance.GlobalSettings.AlphaProgram)
             {
-                url = @"https://releases.storage.example/apps/alpha/app.apk";
+                url = Constants.ReleasesAddress + "alpha/app.apk";
             }
 
             ServicesContainer.Instance.ApkInstaller.InstallApk(url);

@@ -15,7 +15,7 @@ data="$(mktemp -d "$work/azurite/data.XXXXXX")"
 azurite=$!
 python3 -m http.server 8000 --bind 127.0.0.1 --directory "$stubs/site" >"$work/site.log" 2>&1 &
 site=$!
-trap 'kill $azurite $site 2>/dev/null; wait $azurite $site 2>/dev/null; rm -rf "$data"' EXIT
+trap 'kill $azurite $site 2>/dev/null; wait $azurite $site 2>/dev/null || true; rm -rf "$data"' EXIT
 for port in 10000 10002 8000; do
   for _ in $(seq 100); do
     (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break

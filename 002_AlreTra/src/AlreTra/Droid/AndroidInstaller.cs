@@ -12,6 +12,8 @@ using Android.Provider;
 using Android.Widget;
 using AndroidX.Core.Content;
 
+[assembly: Xamarin.Forms.Dependency(typeof(AlreTra.Droid.AndroidInstaller))]
+
 namespace AlreTra.Droid
 {
     class AndroidInstaller : IApkInstaller
@@ -95,7 +97,7 @@ namespace AlreTra.Droid
             {
                 ServicesContainer.Instance.Logger.RecordException(e);
 #pragma warning disable CS4014 // Because this call is not awaited, execution of the current method continues before the call is completed
-                OnInstallationProgress?.Invoke(this, new InstallationEventArgs(success: false, percentage: 0));
+                OnInstallationProgress?.Invoke(this, new InstallationEventArgs(areYouOk: false, downloadedPercent: 0));
 #pragma warning restore CS4014 // Because this call is not awaited, execution of the current method continues before the call is completed
                 return null;
             }
@@ -105,18 +107,18 @@ namespace AlreTra.Droid
 
         void WebClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            OnInstallationProgress?.Invoke(this, new InstallationEventArgs(success: true, percentage: e.ProgressPercentage));
+            OnInstallationProgress?.Invoke(this, new InstallationEventArgs(areYouOk: true, downloadedPercent: e.ProgressPercentage));
         }
 
         private void Completed(object sender, AsyncCompletedEventArgs e)
         {
             if (e.Error != null)
             {
-                OnInstallationProgress?.Invoke(this, new InstallationEventArgs(success: false, percentage: 0));
+                OnInstallationProgress?.Invoke(this, new InstallationEventArgs(areYouOk: false, downloadedPercent: 0));
             }
             else
             {
-                OnInstallationProgress?.Invoke(this, new InstallationEventArgs(success: true, percentage: 100));
+                OnInstallationProgress?.Invoke(this, new InstallationEventArgs(areYouOk: true, downloadedPercent: 100));
             }
         }
     }

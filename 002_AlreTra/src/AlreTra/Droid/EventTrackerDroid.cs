@@ -5,6 +5,8 @@ using BichonFX;
 using Firebase.Analytics;
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(AlreTra.Droid.EventTrackerDroid))]
+
 namespace AlreTra.Droid
 {
     public class EventTrackerDroid : IEventTracker

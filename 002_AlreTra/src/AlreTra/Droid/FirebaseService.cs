@@ -101,7 +101,7 @@ namespace AlreTra.Droid
                 string channelName = await ServicesContainer.Instance.MadameGrabber.GetNotificationChannelName();
                 var notificationHub = new global::WindowsAzure.Messaging.NotificationHub(channelName, NotificationHubConnectionString, this);
                 var subscriptionTags = Constants.SubscriptionTags;
-                string android_id = Settings.Secure.GetString(Application.Context.ContentResolver, Settings.Secure.AndroidId);
+                string android_id = Android.Provider.Settings.Secure.GetString(Application.Context.ContentResolver, Android.Provider.Settings.Secure.AndroidId);
                 if (ServicesContainer.Instance.GlobalSettings.DebugNotifications)
                 {
                     subscriptionTags = Constants.DebugSubscriptionTags;

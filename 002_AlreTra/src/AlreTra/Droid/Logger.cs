@@ -1,6 +1,8 @@
 using System;
 using Firebase.Crashlytics;
 
+[assembly: Xamarin.Forms.Dependency(typeof(AlreTra.Droid.Logger))]
+
 namespace AlreTra.Droid
 {
     public class Logger : ILogger

@@ -1,6 +1,8 @@
 using System;
 using Firebase.Iid;
 
+[assembly: Xamarin.Forms.Dependency(typeof(AlreTra.Droid.NotificationService))]
+
 namespace AlreTra.Droid
 {
     internal class NotificationService : BichonFX.INotificationService

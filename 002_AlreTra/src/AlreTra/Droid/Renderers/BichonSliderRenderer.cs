@@ -5,6 +5,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Slider = Xamarin.Forms.Slider;
 
+[assembly: ExportRenderer(typeof(Slider), typeof(AlreTra.Droid.Renderers.BichonSliderRenderer))]
+
 namespace AlreTra.Droid.Renderers
 {
     public class BichonSliderRenderer : SliderRenderer

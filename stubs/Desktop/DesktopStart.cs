@@ -143,9 +143,10 @@ namespace AlreTra.Desktop
             }
             else if (propertyName == CarouselView.CurrentItemProperty.PropertyName)
             {
-                if (items.IndexOf(_Carousel.CurrentItem) >= 0 && items.IndexOf(_Carousel.CurrentItem) != _Carousel.Position)
+                var position = items.IndexOf(_Carousel.CurrentItem);
+                if (position >= 0 && position != _Carousel.Position)
                 {
-                    controller.SetValueFromRenderer(CarouselView.PositionProperty, items.IndexOf(_Carousel.CurrentItem));
+                    controller.SetValueFromRenderer(CarouselView.PositionProperty, position);
                 }
                 RenderCard();
             }

@@ -135,6 +135,7 @@ namespace AlreTra.Desktop
 
     class DesktopPlatformServices : IPlatformServices
     {
+        static readonly System.Net.Http.HttpClient _Client = new System.Net.Http.HttpClient();
         readonly MainLoop _Loop;
 
         public DesktopPlatformServices(MainLoop loop)
@@ -162,11 +163,11 @@ namespace AlreTra.Desktop
 
         public Color GetNamedColor(string name) => Color.Default;
 
-        public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => new System.Net.Http.HttpClient().GetStreamAsync(uri);
+        public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => _Client.GetStreamAsync(uri);
 
         public IIsolatedStorageFile GetUserStoreForApplication() => new DesktopStorage();
 
-        public void OpenUriAction(Uri uri) => Console.WriteLine("Launcher.OpenAsync " + uri);
+        public void OpenUriAction(Uri uri) => Xamarin.Essentials.Launcher.OpenAsync(uri);
 
         public void StartTimer(TimeSpan interval, Func<bool> callback)
         {

@@ -99,26 +99,24 @@ namespace Xamarin.Essentials
     }
 
     /// <summary>
-    /// One "key=value" line a preference, in preferences.txt.
+    /// One "key=value" line a preference, in preferences.txt; read once, written on each change.
     /// </summary>
     public static class Preferences
     {
         static readonly object _Lock = new object();
+        static Dictionary<string, string> _Values;
 
         static string FilePath => Path.Combine(FileSystem.AppDataDirectory, "preferences.txt");
 
-        static Dictionary<string, string> Read()
-        {
-            return File.Exists(FilePath)
-                ? File.ReadAllLines(FilePath).Select(line => line.Split(new[] { '=' }, 2)).ToDictionary(pair => pair[0], pair => pair[1])
-                : new Dictionary<string, string>();
-        }
+        static Dictionary<string, string> Values => _Values ?? (_Values = File.Exists(FilePath)
+            ? File.ReadAllLines(FilePath).Select(line => line.Split(new[] { '=' }, 2)).ToDictionary(pair => pair[0], pair => pair[1])
+            : new Dictionary<string, string>());
 
         public static string Get(string key, string defaultValue)
         {
             lock (_Lock)
             {
-                return Read().TryGetValue(key, out var value) ? value : defaultValue;
+                return Values.TryGetValue(key, out var value) ? value : defaultValue;
             }
         }
 
@@ -131,9 +129,8 @@ namespace Xamarin.Essentials
         {
             lock (_Lock)
             {
-                var values = Read();
-                values[key] = value;
-                File.WriteAllLines(FilePath, values.Select(pair => pair.Key + "=" + pair.Value));
+                Values[key] = value;
+                File.WriteAllLines(FilePath, Values.Select(pair => pair.Key + "=" + pair.Value));
             }
         }
 

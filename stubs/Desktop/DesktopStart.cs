@@ -273,16 +273,16 @@ namespace AlreTra.Desktop
                         PrintScreen();
                         break;
                     case "tap":
-                        Tap(Find(Target(0)), 1);
+                        Tap(Shown(Find(Target(0))), 1);
                         break;
                     case "doubletap":
-                        Tap(Find(Target(0)), 2);
+                        Tap(Shown(Find(Target(0))), 2);
                         break;
                     case "pinch":
-                        Pinch(Find(Target(1)), double.Parse(Argument(1)));
+                        Pinch(Shown(Find(Target(1))), double.Parse(Argument(1)));
                         break;
                     case "pan":
-                        Pan(Find(Target(2)), double.Parse(Argument(2)), double.Parse(Argument(1)));
+                        Pan(Shown(Find(Target(2))), double.Parse(Argument(2)), double.Parse(Argument(1)));
                         break;
                     case "swipe":
                         Swipe(words[1] == "left" ? 1 : -1);
@@ -305,6 +305,11 @@ namespace AlreTra.Desktop
                         break;
                 }
             });
+            // A person's next command comes once what this one set moving has stopped.
+            while (Loop.Invoke(() => ((DesktopTicker)Ticker.Default).IsRunning))
+            {
+                System.Threading.Thread.Sleep(16);
+            }
         }
 
         void PrintScreen()
@@ -328,9 +333,13 @@ namespace AlreTra.Desktop
                 Add("IsToggled", (element as SwitchCell)?.On ?? (element as Switch)?.IsToggled);
                 Add("Value", (element as Slider)?.Value ?? (element as ProgressBar)?.Progress ?? (element as CarouselView)?.Position);
                 Add("Status", (element as VideoPlayer)?.Status);
-                if (element is VisualElement visual && !visual.IsVisible)
+                if (element is VisualElement visual)
                 {
-                    Add("IsVisible", false);
+                    Add("IsVisible", visual.IsVisible ? null : (object)false);
+                    Add("Opacity", visual.Opacity != 1 ? Math.Round(visual.Opacity, 2) : (object)null);
+                    Add("Scale", visual.Scale != 1 ? Math.Round(visual.Scale, 2) : (object)null);
+                    Add("TranslationX", visual.TranslationX != 0 ? Math.Round(visual.TranslationX, 1) : (object)null);
+                    Add("TranslationY", visual.TranslationY != 0 ? Math.Round(visual.TranslationY, 1) : (object)null);
                 }
                 Console.WriteLine(line);
                 if (!(element is VisualElement hidden) || hidden.IsVisible)
@@ -350,6 +359,18 @@ namespace AlreTra.Desktop
             {
                 yield return element;
             }
+        }
+
+        /// <summary>
+        /// A touch reaches only what is on screen: nothing in or under a hidden element.
+        /// </summary>
+        static Element Shown(Element element)
+        {
+            if (SelfAndAncestors(element).OfType<VisualElement>().Any(v => !v.IsVisible))
+            {
+                throw new CommandException("Not shown");
+            }
+            return element;
         }
 
         /// <summary>

@@ -85,6 +85,11 @@ namespace AlreTra.Desktop
             _Loop = loop;
         }
 
+        /// <summary>
+        /// Whether an animation is under way.
+        /// </summary>
+        public bool IsRunning => _Timer != null;
+
         protected override void EnableTimer()
         {
             _Timer = new Timer(_ => _Loop.Post(__ => SendSignals(), null), null, 0, 16);

@@ -90,9 +90,12 @@ namespace AlreTra
         {
           data = data.Substring(startTitle + 1);
           var endTitle = data.IndexOf("</a>");
-          titleToReturn = data.Substring(0, endTitle);
-          // Titles come HTML-encoded, so entities such as &amp; become plain characters.
-          titleToReturn = WebUtility.HtmlDecode(titleToReturn);
+          if (endTitle != -1)
+          {
+            titleToReturn = data.Substring(0, endTitle);
+            // Titles come HTML-encoded, so entities such as &amp; become plain characters.
+            titleToReturn = WebUtility.HtmlDecode(titleToReturn);
+          }
         }
 
       }

@@ -18,6 +18,8 @@ namespace AlreTra
         private const double OVERSHOOT = 0.15;
         private const double MAX_SCALE = 5.0;
         private double StartScale;
+        private double StartTranslationX;
+        private double StartTranslationY;
         private MadameViewModel _MadameViewModel;
 
         public static readonly BindableProperty UrlProperty = BindableProperty.Create(
@@ -41,6 +43,10 @@ namespace AlreTra
         protected override void OnBindingContextChanged()
         {
             base.OnBindingContextChanged();
+            if (_MadameViewModel != null)
+            {
+                _MadameViewModel.PropertyChanged -= MadameViewModel_PropertyChanged;
+            }
             _MadameViewModel = this.BindingContext as MadameViewModel;
             if (_MadameViewModel != null)
             {
@@ -312,9 +318,15 @@ namespace AlreTra
         {
             switch (e.StatusType)
             {
+                case GestureStatus.Started:
+                    // TotalX and TotalY run from the start of the gesture, so they are added to
+                    // the translation it started from.
+                    StartTranslationX = BigImage.TranslationX;
+                    StartTranslationY = BigImage.TranslationY;
+                    break;
                 case GestureStatus.Running:
-                    BigImage.TranslationX += e.TotalX;
-                    BigImage.TranslationY += e.TotalY;
+                    BigImage.TranslationX = StartTranslationX + e.TotalX;
+                    BigImage.TranslationY = StartTranslationY + e.TotalY;
                     KeepImageInBounds();
                     break;
             }
@@ -377,7 +389,7 @@ namespace AlreTra
         {
             string madameTitle = String.Empty;
             string specificMadameUrl = String.Empty;
-            if (_MadameViewModel != null)
+            if (_MadameViewModel != null && _MadameViewModel.MadameDate.HasValue)
             {
                 madameTitle = _MadameViewModel.MadameTitle;
                 specificMadameUrl = ServicesContainer.Instance.MadameGrabber.GetMadameUrl(_MadameViewModel.MadameDate.Value);

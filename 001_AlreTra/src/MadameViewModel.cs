@@ -72,7 +72,7 @@ namespace AlreTra
             }
         }
 
-        public MadameViewModel(DateTime date)
+        public MadameViewModel(DateTime date) : this()
         {
             Date = date;
         }
@@ -139,7 +139,7 @@ namespace AlreTra
         {
             IsLoading = false;
             // Later GrabMadame calls return early once this is set.
-            _IsLoaded = true;
+            IsLoaded = true;
             ImageLoaded?.Invoke(this, ea);
         }
 

@@ -93,7 +93,7 @@ namespace AlreTra
                 Version installed;
                 Version.TryParse(VersionTracking.CurrentVersion, out installed);
 
-                ServicesContainer.Instance.EventTracker.SendEvent("Application", "Version", installed.ToString());
+                ServicesContainer.Instance.EventTracker.SendEvent("Application", "Version", installed?.ToString());
 
                 // Version compares component by component, so 1.4.2 installed against 1.5.0
                 // required shows the update panel.
@@ -119,8 +119,8 @@ namespace AlreTra
             DownloadApkProgress = (double)e.DownloadedPercent / 100d;
             OnPropertyChanged("DownloadApkProgress");
 
-            // Further taps are ignored until the download reports 100.
-            _DonwloadInProgress = e.DownloadedPercent < 100;
+            // Further taps are ignored until the download reports 100 or fails.
+            _DonwloadInProgress = e.AreYouOk && e.DownloadedPercent < 100;
 
             if (e.DownloadedPercent == 100)
             {
@@ -136,6 +136,7 @@ namespace AlreTra
                 return;
             }
 
+            _DonwloadInProgress = true;
             DownloadApkProgress = 0.0;
             OnPropertyChanged("DownloadApkProgress");
 

@@ -435,6 +435,8 @@ namespace AlreTra.Desktop
         {
             IPanGestureController pan = Recognizer<PanGestureRecognizer>(element, out var view);
             pan.SendPanStarted(view, 1);
+            // As a finger does, the move comes in steps, each with the total since the start.
+            pan.SendPan(view, x / 2, y / 2, 1);
             pan.SendPan(view, x, y, 1);
             pan.SendPanCompleted(view, 1);
         }

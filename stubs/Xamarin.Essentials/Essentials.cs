@@ -76,6 +76,12 @@ namespace Xamarin.Essentials
     {
         public static Task InvokeOnMainThreadAsync(Action action)
         {
+            // On the main thread already, the action runs at once, as in the package.
+            if (!Device.IsInvokeRequired)
+            {
+                action();
+                return Task.CompletedTask;
+            }
             var done = new TaskCompletionSource<bool>();
             Device.BeginInvokeOnMainThread(() =>
             {

@@ -81,9 +81,17 @@ namespace AlreTra.Tests
         /// </summary>
         public static MadameView ShowDay(int daysAgo)
         {
-            var day = new MadameViewModel(DateTime.UtcNow.Date.AddDays(-daysAgo).AddHours(6));
-            OnMain(() => { ((IElementController)Carousel).SetValueFromRenderer(CarouselView.CurrentItemProperty, day); return true; });
+            var day = Show(new MadameViewModel(DateTime.UtcNow.Date.AddDays(-daysAgo).AddHours(6)));
             WaitUntil(() => day.MadameDate.HasValue, "day loaded");
             return Card;
+        }
+
+        /// <summary>
+        /// Moves the carousel to that item at once, loaded or not.
+        /// </summary>
+        public static MadameViewModel Show(MadameViewModel day)
+        {
+            OnMain(() => { ((IElementController)Carousel).SetValueFromRenderer(CarouselView.CurrentItemProperty, day); return true; });
+            return day;
         }    }
 }

@@ -57,7 +57,11 @@ namespace AlreTra.Tests
         [Fact]
         public void ACard_LoadsItsDay_AndAnEmptyDayFallsBackToTheDayBefore()
         {
-            var today = ShowDay(0).BindingContext as MadameViewModel;
+            var today = new MadameViewModel(DaysAgo(0).AddHours(6));
+            var imageLoaded = false;
+            today.ImageLoaded += (s, e) => imageLoaded = true;
+            Show(today);
+            WaitUntil(() => imageLoaded && OnMain(() => Card.FindByName<VisualElement>("ActionButtonContainer").Opacity) == 1, "picture and buttons shown");
             Assert.Equal("Madame du jour", today.MadameTitle);
             Assert.Equal(Constants.SiteAddress + "images/1.jpg", today.Url);
             Assert.True(today.IsWebsiteAvailable);

@@ -49,6 +49,8 @@ namespace AlreTra.Tests
             Assert.False(Carousel.IsSwipeEnabled);
 
             Start.Execute("resize 400 800");
+            Start.Execute("pan BigImage 10 0");
+            Assert.Equal(10, OnMain(() => InCard<VisualElement>("BigImage").TranslationX));
             var scale = OnMain(() => InCard<VisualElement>("BigImage").Scale);
             Start.Execute("pinch Scroller 3");
             Assert.NotEqual(scale, OnMain(() => InCard<VisualElement>("BigImage").Scale));
@@ -89,6 +91,13 @@ namespace AlreTra.Tests
             WaitUntil(() => printed().Contains("Event share"), "shared");
             Assert.Contains("Share.RequestAsync Partage de Madame: Madame du jour" + Environment.NewLine + page, printed());
             Assert.Contains("Event NewSharedMadame URL=" + page, printed());
+
+            // A card whose day is not loaded has nothing to share.
+            Show(new MadameViewModel(DateTime.UtcNow.Date.AddDays(-40)));
+            printed = Printed();
+            Start.Execute("tap Share");
+            Assert.DoesNotContain("Crash", printed());
+            Assert.DoesNotContain("Event", printed());
         }
 
         [Theory]
@@ -137,6 +146,13 @@ namespace AlreTra.Tests
                 WaitUntil(() => OnPage("VersionUpdate").IsVisible && !OnPage("MadameToday").IsVisible, "update panel");
 
                 var printed = Printed();
+                var releases = Constants.ReleasesAddress;
+                Constants.ReleasesAddress = releases + "missing/";
+                Start.Execute("tap Mettre à jour");
+                WaitUntil(() => printed().Contains("Exception System.Net.WebException"), "download failed");
+                Constants.ReleasesAddress = releases;
+
+                // A failed download can be tried again.
                 Start.Execute("tap Mettre à jour");
                 WaitUntil(() => Main.DownloadApkProgress == 1, "download done");
                 WaitUntil(() => printed().Contains("Install "), "installed");

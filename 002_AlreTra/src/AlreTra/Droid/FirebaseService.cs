@@ -34,6 +34,7 @@ namespace AlreTra.Droid
                 if (notif != null)
                 {
                     title = notif.Title;
+                    body = notif.Body;
                 }
                 else
                 {

@@ -19,7 +19,7 @@ namespace AlreTra.Droid
         }
         public void RecordException(Exception exception)
         {
-            FirebaseCrashlytics.Instance.RecordException(new Java.Lang.Throwable(exception.Message));
+            FirebaseCrashlytics.Instance.RecordException(Java.Lang.Throwable.FromException(exception));
         }
         public void SetUserId(string identifier)
         {

@@ -57,6 +57,8 @@ namespace AlreTra.Droid
         {
             ServicesContainer.Instance.Logger.Log("MainActivity.OnResume");
             SendNotificationOpenedMessage(this.Intent?.Extras);
+            // Sent once: later resumes of the same intent find no purpose.
+            this.Intent?.RemoveExtra("purpose");
             base.OnResume();
         }
 
@@ -110,7 +112,10 @@ namespace AlreTra.Droid
                         FirebaseInstanceId.Instance.DeleteInstanceId();
 #pragma warning restore CS0618 // Le type ou le membre est obsolète
                     }
-                    catch { }
+                    catch (Exception e)
+                    {
+                        ServicesContainer.Instance.Logger.RecordException(e);
+                    }
                 }
             }
             catch (Exception e)

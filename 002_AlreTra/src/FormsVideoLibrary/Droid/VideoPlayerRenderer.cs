@@ -130,7 +130,7 @@ namespace FormsVideoLibrary.Droid
         {
             base.OnElementPropertyChanged(sender, args);
 
-            if (args.PropertyName == VideoPlayer.AreTransportControlsEnabledProperty.PropertyName)
+            if (args.PropertyName == VideoPlayer.AreTransportControlsEnabledProperty.PropertyName && _VideoView != null)
             {
                 SetAreTransportControlsEnabled();
             }
@@ -138,7 +138,7 @@ namespace FormsVideoLibrary.Droid
             {
                 CreateAndStartVideoViewIfPossible();
             }
-            else if (args.PropertyName == VideoPlayer.PositionProperty.PropertyName)
+            else if (args.PropertyName == VideoPlayer.PositionProperty.PropertyName && _VideoView != null)
             {
                 if (Math.Abs(_VideoView.CurrentPosition - Element.Position.TotalMilliseconds) > 1000)
                 {
@@ -152,7 +152,7 @@ namespace FormsVideoLibrary.Droid
             else if (args.PropertyName == VideoPlayer.VideoSpeedProperty.PropertyName && _MediaPlayer != null)
             {
                 // https://developer.android.com/reference/android/media/PlaybackParams		
-                _MediaPlayer.PlaybackParams.SetSpeed(Element.VideoSpeed);
+                _MediaPlayer.PlaybackParams = _MediaPlayer.PlaybackParams.SetSpeed(Element.VideoSpeed);
             }
         }
 
@@ -165,6 +165,7 @@ namespace FormsVideoLibrary.Droid
                     _VideoView.SetMediaController(null);
                 }
                 _MediaController.Dispose();
+                _MediaController = null;
             }
 
             if (Element.AreTransportControlsEnabled)

@@ -31,9 +31,9 @@ namespace AlreTra.Droid.Renderers
             var maximumTrackColor = e.NewElement.MaximumTrackColor;
             var minimumTrackColor = e.NewElement.MinimumTrackColor;
 
-            // MaximumTrackColor is read but never applied; the Dst modes below keep the background
-            // and secondary tracks at their own drawable colours.
-            Control.ProgressDrawable.SetColorFilter(minimumTrackColor.ToAndroid(), PorterDuff.Mode.DstOut);
+            // MaximumTrackColor is read but never applied: SrcIn gives every layer of the track
+            // MinimumTrackColor, which the Dst tint modes below leave as it is.
+            Control.ProgressDrawable.SetColorFilter(minimumTrackColor.ToAndroid(), PorterDuff.Mode.SrcIn);
             Control.ProgressBackgroundTintMode = PorterDuff.Mode.Dst;
             Control.SecondaryProgressTintMode = PorterDuff.Mode.Dst;
 

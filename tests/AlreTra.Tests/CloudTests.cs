@@ -61,7 +61,7 @@ namespace AlreTra.Tests
             var imageLoaded = false;
             today.ImageLoaded += (s, e) => imageLoaded = true;
             Show(today);
-            WaitUntil(() => imageLoaded && OnMain(() => Card.FindByName<VisualElement>("ActionButtonContainer").Opacity) == 1, "picture and buttons shown");
+            WaitUntil(() => imageLoaded && Card.FindByName<VisualElement>("ActionButtonContainer").Opacity == 1, "picture and buttons shown");
             Assert.Equal("Madame du jour", today.MadameTitle);
             Assert.Equal(Constants.SiteAddress + "images/1.jpg", today.Url);
             Assert.True(today.IsWebsiteAvailable);

@@ -146,11 +146,10 @@ namespace AlreTra.Tests
                 WaitUntil(() => OnPage("VersionUpdate").IsVisible && !OnPage("MadameToday").IsVisible, "update panel");
 
                 var printed = Printed();
-                var releases = Constants.ReleasesAddress;
-                Constants.ReleasesAddress = releases + "missing/";
+                Constants.ReleasesAddress += "missing/";
                 Start.Execute("tap Mettre à jour");
                 WaitUntil(() => printed().Contains("Exception System.Net.WebException"), "download failed");
-                Constants.ReleasesAddress = releases;
+                DesktopStart.PointAtThisMachine();
 
                 // A failed download can be tried again.
                 Start.Execute("tap Mettre à jour");
@@ -164,6 +163,7 @@ namespace AlreTra.Tests
             finally
             {
                 Settings.AlphaProgram = false;
+                DesktopStart.PointAtThisMachine();
                 Seed.Run();
             }
         }

@@ -116,11 +116,11 @@ namespace AlreTra
         {
             // The ring expects 0 to 1, so 45 percent becomes 0.45. The property has no notifying
             // setter, so the change is raised by hand.
-            DownloadApkProgress = (double)e.DownloadedPercent / 100d;
+            DownloadApkProgress = e.DownloadedPercent / 100d;
             OnPropertyChanged("DownloadApkProgress");
 
             // Further taps are ignored until the download reports 100 or fails.
-            _DonwloadInProgress = e.AreYouOk && e.DownloadedPercent < 100;
+            _DownloadInProgress = e.AreYouOk && e.DownloadedPercent < 100;
 
             if (e.DownloadedPercent == 100)
             {
@@ -128,15 +128,15 @@ namespace AlreTra
             }
         }
 
-        bool _DonwloadInProgress;
+        bool _DownloadInProgress;
         async void TapGestureRecognizer_Tapped(object sender, EventArgs e)
         {
-            if (_DonwloadInProgress == true)
+            if (_DownloadInProgress == true)
             {
                 return;
             }
 
-            _DonwloadInProgress = true;
+            _DownloadInProgress = true;
             DownloadApkProgress = 0.0;
             OnPropertyChanged("DownloadApkProgress");
 
@@ -164,24 +164,24 @@ namespace AlreTra
             }
         }
 
-        DateTime _CurrentSelectedItem;
-        int _DebuMenuAttempts;
+        DateTime _FirstShownDate;
+        int _DebugMenuAttempts;
         public event EventHandler<bool> DebugMenuUnblocked;
 
         void MadameToday_CurrentItemChanged(object sender, CurrentItemChangedEventArgs e)
         {
             // Only the first real item's date is kept. MinValue means none has been recorded yet.
-            if(_CurrentSelectedItem == DateTime.MinValue)
+            if(_FirstShownDate == DateTime.MinValue)
             {
                 var currentItem = e.CurrentItem as MadameViewModel;
                 if (currentItem != null && !currentItem.IsFake())
                 {
-                    _CurrentSelectedItem = currentItem.Date.Date;
+                    _FirstShownDate = currentItem.Date.Date;
                 }
             }
 
             // Any page change restarts the tap count.
-            _DebuMenuAttempts = 0;
+            _DebugMenuAttempts = 0;
         }
 
         object _MadameDragged;
@@ -245,10 +245,10 @@ namespace AlreTra
                 var currentItem = MadameToday.CurrentItem as MadameViewModel;
                 if (currentItem != null)
                 {
-                    if (currentItem.Date.Date == _CurrentSelectedItem.Date)
+                    if (currentItem.Date.Date == _FirstShownDate.Date)
                     {
-                        _DebuMenuAttempts++;
-                        if (_DebuMenuAttempts > 10)
+                        _DebugMenuAttempts++;
+                        if (_DebugMenuAttempts > 10)
                         {
                             DebugMenuUnblocked?.Invoke(this, true);
                         }

@@ -69,9 +69,9 @@ namespace AlreTra
                     // instead. The handler then detaches because it only needs to react once.
                     _MadameViewModel.PropertyChanged -= MadameViewModel_PropertyChanged;
 
-                    var oReversedFlipAnimation = new Xamarin.Forms.Animation(v => ActionButtonContainer.Opacity = v, 0.0, 1);
+                    var buttonsAnimation = new Xamarin.Forms.Animation(v => ActionButtonContainer.Opacity = v, 0.0, 1);
 
-                    oReversedFlipAnimation.Commit(ActionButtonContainer, "button Animation fade In", 16, 100, null, null);
+                    buttonsAnimation.Commit(ActionButtonContainer, "button Animation fade In", 16, DELAY_MS, null, null);
                 }
             }
         }
@@ -85,7 +85,7 @@ namespace AlreTra
 
         public bool ZoomedOnImage { get; private set; }
 
-        Double MIN_SCALE = 1.0;
+        double MinScale = 1.0;
 
         public MadameView()
         {
@@ -121,13 +121,13 @@ namespace AlreTra
                         // successful load, but IsLoading and IsLoaded are set on every success.
                         var animation = new Xamarin.Forms.Animation(v => MadameContainer.Opacity = v, 0.0, 1);
 
-                        animation.Commit(MadameContainer, "Image fade In", 16, 100, null, null);
+                        animation.Commit(MadameContainer, "Image fade In", 16, DELAY_MS, null, null);
 
                         //Now display completly the buttons
-                        var oReversedFlipAnimation = new Xamarin.Forms.Animation(v => ActionButtonContainer.Opacity = v, 0.0, 1);
+                        var buttonsAnimation = new Xamarin.Forms.Animation(v => ActionButtonContainer.Opacity = v, 0.0, 1);
 
-                        oReversedFlipAnimation.Commit(ActionButtonContainer, "button Animation fade In", 16,
-                                                                               100, null, null);
+                        buttonsAnimation.Commit(ActionButtonContainer, "button Animation fade In", 16,
+                                                                               DELAY_MS, null, null);
                     }
 
                     _MadameViewModel.IsLoading = false;
@@ -228,9 +228,9 @@ namespace AlreTra
 
                     var animation = new Xamarin.Forms.Animation(v => this.Scroller.Opacity = v, 1, 0);
 
-                    animation.Commit(this.Scroller, "big Image fade In", 16, 100, null, null);
-                    BigImage.ScaleTo(1, 100);
-                    BigImage.TranslateTo(0, 0, 100);
+                    animation.Commit(this.Scroller, "big Image fade In", 16, DELAY_MS, null, null);
+                    BigImage.ScaleTo(1, DELAY_MS);
+                    BigImage.TranslateTo(0, 0, DELAY_MS);
                 }
                 else
                 {
@@ -240,14 +240,14 @@ namespace AlreTra
                     //Let's calculate the scale
                     double calculatedScale = ComputeFinalScale();
 
-                    BigImage.ScaleTo(calculatedScale, 100);
+                    BigImage.ScaleTo(calculatedScale, DELAY_MS);
                     // The fit scale becomes the pinch floor, so zooming out stops at the
                     // full-screen fit.
-                    MIN_SCALE = calculatedScale;
+                    MinScale = calculatedScale;
 
                     var animation = new Xamarin.Forms.Animation(v => this.Scroller.Opacity = v, 0, 1);
 
-                    animation.Commit(this.Scroller, "big Image fade In", 16, 100, null, null);
+                    animation.Commit(this.Scroller, "big Image fade In", 16, DELAY_MS, null, null);
                 }
                 MadameZoomChanged?.Invoke(this, EventArgs.Empty);
             }
@@ -291,8 +291,8 @@ namespace AlreTra
                     // Calculate the scale factor to be applied.
                     double currentScale = BigImage.Scale + (e.Scale - 1) * StartScale;
                     // While pinching, the scale may go 15% past either limit, up to MAX_SCALE *
-                    // 1.15 = 5.75. Completed springs it back into [MIN_SCALE, MAX_SCALE].
-                    BigImage.Scale = Clamp(currentScale, MIN_SCALE * (1f - OVERSHOOT), MAX_SCALE * (1f + OVERSHOOT));
+                    // 1.15 = 5.75. Completed springs it back into [MinScale, MAX_SCALE].
+                    BigImage.Scale = Clamp(currentScale, MinScale * (1f - OVERSHOOT), MAX_SCALE * (1f + OVERSHOOT));
                     break;
 
                 case GestureStatus.Completed:
@@ -301,10 +301,10 @@ namespace AlreTra
                         //Play a bounce animaion to MAX_SCALE
                         BigImage.ScaleTo(MAX_SCALE, 250, Easing.SpringOut);
                     }
-                    else if (BigImage.Scale < MIN_SCALE)
+                    else if (BigImage.Scale < MinScale)
                     {
-                        //Play a bounce animaion to MIN_SCALE
-                        BigImage.ScaleTo(MIN_SCALE, 250, Easing.SpringOut);
+                        //Play a bounce animaion to MinScale
+                        BigImage.ScaleTo(MinScale, 250, Easing.SpringOut);
                     }
                     break;
             }
@@ -361,7 +361,7 @@ namespace AlreTra
             double calculatedScale = ComputeFinalScale();
 
             BigImage.ScaleTo(calculatedScale, 250);
-            MIN_SCALE = calculatedScale;
+            MinScale = calculatedScale;
         }
 
         void Thumbnail_PinchUpdated(object sender, PinchGestureUpdatedEventArgs e)
@@ -373,7 +373,7 @@ namespace AlreTra
         {
             // Percentage of bytes received. Example: 512 of 1024 gives 50, which keeps the spinner
             // visible.
-            double progress = ((double)e.DownloadProgress.Current / (double)e.DownloadProgress.Total) * 100;
+            double progress = ((double)e.DownloadProgress.Current / e.DownloadProgress.Total) * 100;
 
             if (progress == 100)
             {
@@ -395,11 +395,9 @@ namespace AlreTra
                 specificMadameUrl = ServicesContainer.Instance.MadameGrabber.GetMadameUrl(_MadameViewModel.MadameDate.Value);
                 if (ServicesContainer.Instance.GlobalSettings.ShareImageDirectly)
                 {
-                    var flow = await ServicesContainer.Instance.MadameGrabber.GetMadameSpareUrl(_MadameViewModel.MadameKey);
-
                     FFImageLoading.Work.ImageInformation.ImageType imageType = FFImageLoading.Work.ImageInformation.ImageType.Unknown;
 
-                    using (var stream = flow)
+                    using (var stream = await ServicesContainer.Instance.MadameGrabber.GetMadameSpareUrl(_MadameViewModel.MadameKey))
                     {
                         // Rewound before reading the first byte, which picks the file extension.
                         // Any other first byte leaves Unknown, giving a ".unknown" file.

@@ -32,12 +32,10 @@ namespace AlreTra
       var year = date.Year.ToString();
       var month = date.Month.ToString();
       var day = date.Day.ToString();
+      // RowKey is the day, so saving the same date again targets the same row.
       // year, month and day are strings here, so the :00 formats do not pad; 7 March 2021 gives
       // "2021-3-7".
-      var df = string.Format("{0}-{1:00}-{2:00}", year, month, day);
-
-      // RowKey is the day, so saving the same date again targets the same row.
-      RowKey = df;
+      RowKey = string.Format("{0}-{1:00}-{2:00}", year, month, day);
 
       //When no connection, we won't know which day didn't load,
       //so this is useful to keep track of the right image

@@ -117,20 +117,20 @@ namespace AlreTra
     {
       byte[] bImageFromUrl = null;
       MemoryStream ms = null;
-      string ContentType = string.Empty;
+      string contentType = string.Empty;
       try
       {
         using (var client = new WebClient())
         {
           bImageFromUrl = client.DownloadData(url);
-          ContentType = client.ResponseHeaders["content-type"];
+          contentType = client.ResponseHeaders["content-type"];
         }
         ms = new MemoryStream(bImageFromUrl);
       }
       catch (Exception)
       {
       }
-      return (ms, ContentType);
+      return (ms, contentType);
     }
   }
 }

@@ -106,8 +106,7 @@ namespace AlreTra
             ServicesContainer.Instance.NotificationsSettings.PropertyChanged += NotificationsSettings_PropertyChanged;
             // Placeholder so the list is never empty before the cloud load; PopulateMesdames
             // replaces the whole list.
-            MadameViewModel singleFake = new MadameViewModel(System.DateTime.UtcNow) { MadameTitle = MadameViewModel.FAKE_VM };
-            _Mesdames.Add(singleFake);
+            _Mesdames.Add(new MadameViewModel(System.DateTime.UtcNow) { MadameTitle = MadameViewModel.FAKE_VM });
             // PopulateMesdames returns early until CloudInitialized is true, so the first load
             // waits for Initialized and runs on the main thread.
             if (ServicesContainer.Instance.MadameGrabber.CloudInitialized == false)
@@ -213,8 +212,7 @@ namespace AlreTra
                     }
                     else
                     {
-                        MadameViewModel vm = new MadameViewModel(startDateTime);
-                        _Mesdames.Add(vm);
+                        _Mesdames.Add(new MadameViewModel(startDateTime));
 
                     }
                     startDateTime -= TimeSpan.FromDays(1);

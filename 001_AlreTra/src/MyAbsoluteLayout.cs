@@ -18,17 +18,13 @@ namespace AlreTra
     {
       foreach (var child in Children)
       {
-        Size s = new Size(width, height);
-        Rectangle r = (Rectangle)_computeLayout.Invoke(null, new object[] { child, s });
+        Rectangle r = (Rectangle)_computeLayout.Invoke(null, new object[] { child, new Size(width, height) });
 
         r.X += x;
         // Each child is placed one unit lower than the base layout computes.
         r.Y += y + 1;
 
-
-        var rect = r;
-
-        child.Layout(rect);
+        child.Layout(r);
       }
     }
   }

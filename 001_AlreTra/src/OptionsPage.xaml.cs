@@ -85,7 +85,7 @@ namespace AlreTra
 
                 // Position 3 puts the alpha switch after the three debug switches and before the
                 // crash button, in the first section of the XAML table.
-                this.Content.Root[0].Insert(3, alphaCell);
+                this.OptionsTable.Root[0].Insert(3, alphaCell);
             }
         }
 

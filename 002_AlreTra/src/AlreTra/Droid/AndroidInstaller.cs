@@ -22,7 +22,6 @@ namespace AlreTra.Droid
 
         public async void InstallApk(string url)
         {
-            string updateFilePath = System.IO.Path.Combine(TEMPORARY_FOLDER, System.IO.Path.GetFileName(url));
             string downloadedFilePath = await DownloadFile(url);
             if (downloadedFilePath == null)
             {
@@ -49,10 +48,10 @@ namespace AlreTra.Droid
             // It's recommended to pass the file size to openWrite(). Otherwise
             // installation may fail if the disk is almost full.
             Stream packageInSession = session.OpenWrite("package", 0, -1);
-            Stream Input = context.ContentResolver.OpenInputStream(apkUri);
-            if (Input != null)
+            Stream input = context.ContentResolver.OpenInputStream(apkUri);
+            if (input != null)
             {
-                Input.CopyTo(packageInSession);
+                input.CopyTo(packageInSession);
             }
             else
             {
@@ -60,7 +59,7 @@ namespace AlreTra.Droid
             }
 
             packageInSession.Close();
-            Input.Close();
+            input.Close();
 
             System.GC.Collect();
             System.GC.WaitForPendingFinalizers();

@@ -98,17 +98,16 @@ namespace AlreTra.Droid
         {
             try
             {
-                String NotificationHubConnectionString = await ServicesContainer.Instance.MadameGrabber.GetNotificationHubConnectionString();
+                string notificationHubConnectionString = await ServicesContainer.Instance.MadameGrabber.GetNotificationHubConnectionString();
                 string channelName = await ServicesContainer.Instance.MadameGrabber.GetNotificationChannelName();
-                var notificationHub = new global::WindowsAzure.Messaging.NotificationHub(channelName, NotificationHubConnectionString, this);
+                var notificationHub = new global::WindowsAzure.Messaging.NotificationHub(channelName, notificationHubConnectionString, this);
                 var subscriptionTags = Constants.SubscriptionTags;
-                string android_id = Android.Provider.Settings.Secure.GetString(Application.Context.ContentResolver, Android.Provider.Settings.Secure.AndroidId);
                 if (ServicesContainer.Instance.GlobalSettings.DebugNotifications)
                 {
                     subscriptionTags = Constants.DebugSubscriptionTags;
                 }
                 notificationHub.RegisterTemplate(token, "defaultTemplate", Constants.FCMTemplateBodyNotification, subscriptionTags);
-                ServicesContainer.Instance.NotificationsSettings.NotificationHubConnectionString = NotificationHubConnectionString;
+                ServicesContainer.Instance.NotificationsSettings.NotificationHubConnectionString = notificationHubConnectionString;
                 ServicesContainer.Instance.NotificationsSettings.EveryDayMadameChannelName = channelName;
                 ServicesContainer.Instance.NotificationsSettings.NotificationRegistrationCompleted = true;
 

@@ -93,7 +93,7 @@ namespace AlreTra.Droid
         {
             try
             {
-                String NotificationHubConnectionString = await ServicesContainer.Instance.MadameGrabber.GetNotificationHubConnectionString();
+                string notificationHubConnectionString = await ServicesContainer.Instance.MadameGrabber.GetNotificationHubConnectionString();
                 string channelName = await ServicesContainer.Instance.MadameGrabber.GetNotificationChannelName();
                 // Create notification channel
                 CreateNotificationChannel(channelName, "One day, one Madame!", "Recevoir une notification dès que la Madame du jour a changé!");
@@ -104,7 +104,7 @@ namespace AlreTra.Droid
 
                 if (string.IsNullOrEmpty(notificationToken) ||
                     currentConnectedNotificationHub != channelName ||
-                    currentNotificationHubConnectionString != NotificationHubConnectionString)
+                    currentNotificationHubConnectionString != notificationHubConnectionString)
                 {
                     try
                     {
@@ -147,8 +147,8 @@ namespace AlreTra.Droid
                     {
                         try
                         {
-                            var UTCReception = DateTime.Parse(notificationUTCReception, CultureInfo.InvariantCulture);
-                            var elapsedTime = DateTime.UtcNow - UTCReception;
+                            var utcReception = DateTime.Parse(notificationUTCReception, CultureInfo.InvariantCulture);
+                            var elapsedTime = DateTime.UtcNow - utcReception;
                             EventTrackerDroid.Instance.SendEvent("NotificationOpened", new System.Collections.Generic.Dictionary<string, object>
                             {
                                 {"ElapsedTimeInSecond", (int)elapsedTime.TotalSeconds }

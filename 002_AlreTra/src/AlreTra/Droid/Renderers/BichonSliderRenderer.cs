@@ -48,7 +48,7 @@ namespace AlreTra.Droid.Renderers
         {
             base.OnLayout(changed, l, t, r, b);
 
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 16)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.JellyBean)
             {
                 if (Control == null)
                 {

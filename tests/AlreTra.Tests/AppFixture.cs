@@ -93,5 +93,6 @@ namespace AlreTra.Tests
         {
             OnMain(() => { ((IElementController)Carousel).SetValueFromRenderer(CarouselView.CurrentItemProperty, day); return true; });
             return day;
-        }    }
+        }
+    }
 }
